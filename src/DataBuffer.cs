@@ -7,7 +7,7 @@ namespace QyLedHelper
 {
     class DataBuffer
     {
-        static Encoding encoding = Encoding.GetEncoding("GB2312");
+        static Encoding encoding = CodePagesEncodingProvider.Instance.GetEncoding("GB2312");
         /// <summary>
         /// 组包
         /// </summary>

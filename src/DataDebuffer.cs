@@ -6,7 +6,7 @@ namespace QyLedHelper
 {
     class DataDebuffer
     {
-        static Encoding encoding = Encoding.GetEncoding("GB2312");
+        static Encoding encoding = CodePagesEncodingProvider.Instance.GetEncoding("GB2312");
         /// <summary>
         /// 合包
         /// </summary>
