@@ -6,7 +6,7 @@ namespace QyLedHelper
     {
         public static string GetTimeStamp()
         {
-            return ((uint)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds).ToString();
+            return ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds).ToString();
         }
     }
 }

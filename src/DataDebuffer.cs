@@ -42,6 +42,12 @@ namespace QyLedHelper
                 var bufRet = new byte[size];
                 Array.Copy(buf, 0, bufRet, 0, size);
                 bufs.Add(bufRet);
+                if (buf.Length > size)
+                {
+                    //余下的字节是下一个包
+                    _bufs[i] = buf[size..];
+                    continue;
+                }
                 i++;
             }
             return true;

@@ -45,7 +45,7 @@ namespace QyLedHelper
         /// <returns></returns>
         public int CloseServer()
         {
-            ledCards.Clear();
+            lock (ledCards) ledCards.Clear();
             return qyTcpServer.CloseServer();
         }
         /// <summary>
@@ -56,7 +56,8 @@ namespace QyLedHelper
         /// <returns></returns>
         public int SendPlayList(string ip, PlayList playList)
         {
-            var led = ledCards.Where(o => o.ip == ip).OrderByDescending(o => o.lastTime).FirstOrDefault();
+            LedCard led;
+            lock (ledCards) led = ledCards.Where(o => o.ip == ip).OrderByDescending(o => o.lastTime).FirstOrDefault();
             if (led == null) return CODE.LEDCARD_OFFLINE;
 
             if (playList.MaterialLists == null || playList.MaterialLists.Count == 0) return CODE.MATERIALLIST_EMPTY;
@@ -107,7 +108,8 @@ namespace QyLedHelper
         {
             if (string.IsNullOrEmpty(content)) return CODE.MATERIAL_EMPTY;
 
-            var led = ledCards.Where(o => o.ip == ip).OrderByDescending(o => o.lastTime).FirstOrDefault();
+            LedCard led;
+            lock (ledCards) led = ledCards.Where(o => o.ip == ip).OrderByDescending(o => o.lastTime).FirstOrDefault();
             if (led == null) return CODE.LEDCARD_OFFLINE;
 
             var playList = new PlayList();
@@ -166,7 +168,8 @@ namespace QyLedHelper
         /// <returns></returns>
         public LedCard ReadPara(string ip)
         {
-            var led = ledCards.FirstOrDefault(o => o.ip == ip);
+            LedCard led;
+            lock (ledCards) led = ledCards.FirstOrDefault(o => o.ip == ip);
             if (led == null) return null;
             if (led != null && string.IsNullOrEmpty(led.id))
             {
@@ -184,7 +187,8 @@ namespace QyLedHelper
         /// <returns></returns>
         public List<PlayMaterial> ReadPlayList(string ip)
         {
-            var led = ledCards.FirstOrDefault(o => o.ip == ip);
+            LedCard led;
+            lock (ledCards) led = ledCards.FirstOrDefault(o => o.ip == ip);
             if (led == null) return null;
 
             led.materials = null;
@@ -209,7 +213,7 @@ namespace QyLedHelper
         /// <returns></returns>
         public List<LedCard> GetConnectedList()
         {
-            return ledCards.Where(o => !string.IsNullOrEmpty(o.id)).ToList();
+            lock (ledCards) return ledCards.Where(o => !string.IsNullOrEmpty(o.id)).ToList();
         }
         /// <summary>
         /// 指定IP卡是否在线
@@ -218,7 +222,8 @@ namespace QyLedHelper
         /// <returns></returns>
         public bool IsOnline(string ip)
         {
-            var led = ledCards.FirstOrDefault(o => o.ip == ip);
+            LedCard led;
+            lock (ledCards) led = ledCards.FirstOrDefault(o => o.ip == ip);
             if (led == null) return false;
             return true;
         }
@@ -244,118 +249,121 @@ namespace QyLedHelper
                         if (!DataDebuffer.ParseListBuffer(_bufs, ref bufs)) continue;
 
                         item.ClearBuffer();
-                        foreach (var _buf in bufs)
+                        lock (ledCards)
                         {
-                            byte cmd = 0;
-                            var buf = DataDebuffer.ParseMainBuffer(_buf, ref cmd);
-                            switch (cmd)
+                            foreach (var _buf in bufs)
                             {
-                                case 0x61://登录请求数据包
-                                    {
-                                        WriteLog(item.endpoint + " 请求登录！");
-                                        //允许连接
-                                        byte[] _buf_allow = DataBuffer.AllowConnectionBuffer(heartBeat);
-                                        item.Send(_buf_allow);
-                                        WriteLog("允许" + item.endpoint + "登录！");
+                                byte cmd = 0;
+                                var buf = DataDebuffer.ParseMainBuffer(_buf, ref cmd);
+                                switch (cmd)
+                                {
+                                    case 0x61://登录请求数据包
+                                        {
+                                            WriteLog(item.endpoint + " 请求登录！");
+                                            //允许连接
+                                            byte[] _buf_allow = DataBuffer.AllowConnectionBuffer(heartBeat);
+                                            item.Send(_buf_allow);
+                                            WriteLog("允许" + item.endpoint + "登录！");
 
-                                        var _led_login = ledCards.FirstOrDefault(o => o.endpoint == item.endpoint);
-                                        if (_led_login == null)
-                                        {
-                                            _led_login = new LedCard()
+                                            var _led_login = ledCards.FirstOrDefault(o => o.endpoint == item.endpoint);
+                                            if (_led_login == null)
                                             {
-                                                endpoint = item.endpoint,
-                                                ip = item.GetIp(),
-                                                lastTime = DateTime.Now
-                                            };
-                                            AddLed(_led_login);
+                                                _led_login = new LedCard()
+                                                {
+                                                    endpoint = item.endpoint,
+                                                    ip = item.GetIp(),
+                                                    lastTime = DateTime.Now
+                                                };
+                                                AddLed(_led_login);
+                                            }
+                                            //读取参数信息
+                                            if (string.IsNullOrEmpty(_led_login.id))
+                                            {
+                                                byte[] bytes = DataBuffer.ReadParaBuffer();
+                                                item.Send(bytes);
+                                                WriteLog("读取" + item.endpoint + "参数！");
+                                            }
+                                            break;
                                         }
-                                        //读取参数信息
-                                        if (string.IsNullOrEmpty(_led_login.id))
+                                    case 0x81://服务器下发数据应答
                                         {
-                                            byte[] bytes = DataBuffer.ReadParaBuffer();
-                                            item.Send(bytes);
-                                            WriteLog("读取" + item.endpoint + "参数！");
+                                            if (buf[0] == '1')
+                                            {
+                                                var _led = ledCards.FirstOrDefault(o => o.endpoint == item.endpoint);
+                                                if (_led != null) _led.successTime = DateTime.Now;//finish
+                                            }
+                                            break;
                                         }
-                                        break;
-                                    }
-                                case 0x81://服务器下发数据应答
-                                    {
-                                        if (buf[0] == '1')
+                                    case 0x91://卡发送心跳包数据包
                                         {
+                                            WriteLog(item.endpoint + " 心跳数据！");
                                             var _led = ledCards.FirstOrDefault(o => o.endpoint == item.endpoint);
-                                            if (_led != null) _led.successTime = DateTime.Now;//finish
-                                        }
-                                        break;
-                                    }
-                                case 0x91://卡发送心跳包数据包
-                                    {
-                                        WriteLog(item.endpoint + " 心跳数据！");
-                                        var _led = ledCards.FirstOrDefault(o => o.endpoint == item.endpoint);
-                                        if (_led == null)
-                                        {
-                                            _led = new LedCard()
+                                            if (_led == null)
                                             {
-                                                endpoint = item.endpoint,
-                                                ip = item.GetIp(),
-                                                lastTime = DateTime.Now
-                                            };
-                                            AddLed(_led);
+                                                _led = new LedCard()
+                                                {
+                                                    endpoint = item.endpoint,
+                                                    ip = item.GetIp(),
+                                                    lastTime = DateTime.Now
+                                                };
+                                                AddLed(_led);
+                                            }
+                                            //读取参数信息
+                                            if (string.IsNullOrEmpty(_led.id))
+                                            {
+                                                byte[] bytes = DataBuffer.ReadParaBuffer();
+                                                item.Send(bytes);
+                                                WriteLog("读取" + item.endpoint + "参数！");
+                                            }
+                                            break;
                                         }
-                                        //读取参数信息
-                                        if (string.IsNullOrEmpty(_led.id))
+                                    case 0x72://设备指针返回得参数
                                         {
-                                            byte[] bytes = DataBuffer.ReadParaBuffer();
-                                            item.Send(bytes);
-                                            WriteLog("读取" + item.endpoint + "参数！");
-                                        }
-                                        break;
-                                    }
-                                case 0x72://设备指针返回得参数
-                                    {
-                                        var para = DataDebuffer.ParseCardPara(buf);
-                                        var _led = ledCards.FirstOrDefault(o => o.endpoint == item.endpoint);
-                                        if (_led != null)
-                                        {
-                                            _led.id = para.id;
-                                            _led.width = para.width;
-                                            _led.height = para.height;
-                                            _led.version = para.version;
-                                            _led.ledColor = para.ledColor;
-                                            _led.lastTime = DateTime.Now;
-                                        }
-                                        WriteLog(string.Format("{0} 参数：宽度{1} ,高度{2},基色{3},固件版本{4},最新通讯时间{5}！",
-                                            item.endpoint, _led.width, _led.height, _led.ledColor, _led.version, _led.lastTime));
+                                            var para = DataDebuffer.ParseCardPara(buf);
+                                            var _led = ledCards.FirstOrDefault(o => o.endpoint == item.endpoint);
+                                            if (_led != null)
+                                            {
+                                                _led.id = para.id;
+                                                _led.width = para.width;
+                                                _led.height = para.height;
+                                                _led.version = para.version;
+                                                _led.ledColor = para.ledColor;
+                                                _led.lastTime = DateTime.Now;
+                                                WriteLog(string.Format("{0} 参数：宽度{1} ,高度{2},基色{3},固件版本{4},最新通讯时间{5}！",
+                                                    item.endpoint, _led.width, _led.height, _led.ledColor, _led.version, _led.lastTime));
+                                            }
 
-                                        break;
-                                    }
-                                case 0x32:
-                                    {
-                                        var content = DataDebuffer.ParseContent(buf);
-                                        var _led = ledCards.FirstOrDefault(o => o.endpoint == item.endpoint);
-                                        if (_led != null) _led.materials = content;
-                                        var temp_str = "";
-                                        foreach (var item1 in content)
-                                        {
-                                            temp_str += "【";
-                                            temp_str += item1.beginDate.ToString("yyyy年MM月dd日");
-                                            temp_str += "—";
-                                            temp_str += item1.overDate.ToString("yyyy年MM月dd日");
-                                            temp_str += "】";
-                                            temp_str += item1.content;
-                                            temp_str += "\r\n";
+                                            break;
                                         }
-                                        WriteLog(item.endpoint + " 正在播放的内容：" + temp_str);
+                                    case 0x32:
+                                        {
+                                            var content = DataDebuffer.ParseContent(buf);
+                                            var _led = ledCards.FirstOrDefault(o => o.endpoint == item.endpoint);
+                                            if (_led != null) _led.materials = content;
+                                            var temp_str = "";
+                                            foreach (var item1 in content)
+                                            {
+                                                temp_str += "【";
+                                                temp_str += item1.beginDate.ToString("yyyy年MM月dd日");
+                                                temp_str += "—";
+                                                temp_str += item1.overDate.ToString("yyyy年MM月dd日");
+                                                temp_str += "】";
+                                                temp_str += item1.content;
+                                                temp_str += "\r\n";
+                                            }
+                                            WriteLog(item.endpoint + " 正在播放的内容：" + temp_str);
+                                            break;
+                                        }
+                                    default:
                                         break;
-                                    }
-                                default:
-                                    break;
-                            }
-                            var _led_last = ledCards.FirstOrDefault(o => o.endpoint == item.endpoint);
-                            if (_led_last != null)
-                            {
-                                _led_last.lastTime = DateTime.Now;
-                            }
+                                }
+                                var _led_last = ledCards.FirstOrDefault(o => o.endpoint == item.endpoint);
+                                if (_led_last != null)
+                                {
+                                    _led_last.lastTime = DateTime.Now;
+                                }
 
+                            }
                         }
                     }
                 }
@@ -374,10 +382,13 @@ namespace QyLedHelper
             {
                 try
                 {
-                    var leds = ledCards.Where(o => o.lastTime < DateTime.Now.AddSeconds(-heartBeat * 3)).ToList();
-                    foreach (var led in leds)
+                    lock (ledCards)
                     {
-                        ledCards.Remove(led);
+                        var leds = ledCards.Where(o => o.lastTime < DateTime.Now.AddSeconds(-heartBeat * 3)).ToList();
+                        foreach (var led in leds)
+                        {
+                            ledCards.Remove(led);
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -394,17 +405,23 @@ namespace QyLedHelper
         void WriteLog(string msg)
         {
             msg = "[" + DateTime.Now.ToString() + "] " + msg;
-            messages.Add(msg);
-            if (messages.Count > 1000) messages.Clear();
+            lock (messages)
+            {
+                messages.Add(msg);
+                if (messages.Count > 1000) messages.Clear();
+            }
         }
         public List<string> GetLogs()
         {
             var ret = new List<string>();
-            foreach (var item in messages)
+            lock (messages)
             {
-                ret.Add(item);
+                foreach (var item in messages)
+                {
+                    ret.Add(item);
+                }
+                messages.Clear();
             }
-            messages.Clear();
             return ret;
         }
         #endregion

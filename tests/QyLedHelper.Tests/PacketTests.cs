@@ -26,6 +26,13 @@ namespace QyLedHelper.Tests
             Assert.Equal(frame, Assert.Single(bufs));
 
             Assert.False(DataDebuffer.ParseListBuffer(new List<byte[]> { head }, ref bufs));
+
+            //一块里有两个包，或一个包加下一个包的开头
+            var two = frame.Concat(DataBuffer.ReadPlayListBuffer()).ToArray();
+            Assert.True(DataDebuffer.ParseListBuffer(new List<byte[]> { two }, ref bufs));
+            Assert.Equal(2, bufs.Count);
+            Assert.True(DataDebuffer.ParseListBuffer(new List<byte[]> { two.Take(frame.Length + 9).ToArray(), two.Skip(frame.Length + 9).ToArray() }, ref bufs));
+            Assert.Equal(two, bufs.SelectMany(o => o));
         }
 
         [Fact]

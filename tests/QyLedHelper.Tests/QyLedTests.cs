@@ -111,6 +111,7 @@ namespace QyLedHelper.Tests
         public void SendPlayList_ReadsBackInOrder_EmptyListOrSlot()
         {
             var qyLed = Open("127.0.0.1");
+            var before = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             var playList = new PlayList();
             playList.MaterialLists.Add(new MaterialList { beginTime = DateTime.Today.AddHours(8), overTime = DateTime.Today.AddHours(12) });
             playList.MaterialLists.Add(new MaterialList { beginTime = DateTime.Today.AddHours(12), overTime = DateTime.Today.AddHours(18) });
@@ -119,6 +120,7 @@ namespace QyLedHelper.Tests
             {
                 playList.MaterialLists[i / 2].playMaterials.Add(new PlayMaterial { content = texts[i], beginDate = new DateTime(2026, i + 1, 1), overDate = new DateTime(2026, i + 6, 28) });
             }
+            Assert.All(playList.MaterialLists.SelectMany(o => o.playMaterials), o => Assert.InRange(long.Parse(o.id), before, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
             Assert.Equal(CODE.PLAYLIST_SUCCESS, qyLed.SendPlayList("127.0.0.1", playList));
             var materials = qyLed.ReadPlayList("127.0.0.1");
             Assert.Equal(texts, materials.Select(o => o.content));
