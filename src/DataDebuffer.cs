@@ -119,7 +119,7 @@ namespace QyLedHelper
         /// <returns></returns>
         public static List<PlayMaterial> ParseContent(byte[] buf) 
         {
-            List<PlayMaterial> LedCards = new List<PlayMaterial>();
+            List<PlayMaterial> materials = new List<PlayMaterial>();
             var i = 0;
             while (i < buf.Length)
             {
@@ -158,17 +158,17 @@ namespace QyLedHelper
                 i += 15;//结构数据细节超过7个后面的数据就看不出什么了
                 var sizeContent = size - 15;
                 var content = encoding.GetString(buf, i, sizeContent);
-                PlayMaterial card = new PlayMaterial()
+                PlayMaterial material = new PlayMaterial()
                 {
                     content = content,
                     beginDate = begin,
                     overDate = over
                 };
-                LedCards.Add(card);
+                materials.Add(material);
                 i += sizeContent;
             }
 
-            return LedCards;
+            return materials;
         }
     }
 }

@@ -341,14 +341,14 @@ namespace QyLedHelper
                                             var _led = ledCards.FirstOrDefault(o => o.endpoint == item.endpoint);
                                             if (_led != null) _led.materials = content;
                                             var temp_str = "";
-                                            foreach (var item1 in content)
+                                            foreach (var material in content)
                                             {
                                                 temp_str += "【";
-                                                temp_str += item1.beginDate.ToString("yyyy年MM月dd日");
+                                                temp_str += material.beginDate.ToString("yyyy年MM月dd日");
                                                 temp_str += "—";
-                                                temp_str += item1.overDate.ToString("yyyy年MM月dd日");
+                                                temp_str += material.overDate.ToString("yyyy年MM月dd日");
                                                 temp_str += "】";
-                                                temp_str += item1.content;
+                                                temp_str += material.content;
                                                 temp_str += "\r\n";
                                             }
                                             WriteLog(item.endpoint + " 正在播放的内容：" + temp_str);
