@@ -88,9 +88,8 @@ namespace QyLedHelper
         {
             byte cmd_sub = 0x71;
 
-            int j = 0;
             var output = new byte[17];
-            output[j++] = 0x30;//0
+            output[0] = 0x30;//0
             return MainBuffer(cmd_sub, output);
         }
         /// <summary>
@@ -191,8 +190,7 @@ namespace QyLedHelper
         {
             byte cmd_sub = 0x73;
 
-            var buf = new byte[0];
-            return MainBuffer(cmd_sub, buf);
+            return MainBuffer(cmd_sub, new byte[0]);
         }
         #endregion
     }

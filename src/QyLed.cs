@@ -171,9 +171,9 @@ namespace QyLedHelper
             LedCard led;
             lock (ledCards) led = ledCards.FirstOrDefault(o => o.ip == ip);
             if (led == null) return null;
-            if (led != null && string.IsNullOrEmpty(led.id))
+            if (string.IsNullOrEmpty(led.id))
             {
-                ///读取Led卡参数
+                //读取Led卡参数
                 byte[] buf = DataBuffer.ReadParaBuffer();
                 qyTcpServer.SendBuffer(led.endpoint, buf);//发送数据
                 Thread.Sleep(2000);
