@@ -3,6 +3,9 @@ using System.Collections.Generic;
 
 namespace QyLedHelper
 {
+    /// <summary>
+    /// 时间段
+    /// </summary>
     public class MaterialList
     {
         public DateTime beginTime { get; set; }
@@ -26,5 +29,4 @@ namespace QyLedHelper
             return beginTime.ToString("HH:mm") + "-" + overTime.ToString("HH:mm");
         }
     }
-    //时间段
 }

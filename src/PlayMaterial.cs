@@ -9,7 +9,7 @@ namespace QyLedHelper
     {
         public string id { get; set; }//编号
         public DateTime beginDate { get; set; }//开始时间
-        public DateTime overDate { get; set; }//结束时间s
+        public DateTime overDate { get; set; }//结束时间
         public ShowType showType { get; set; } //显示方式
         public int showSpeed { get; set; }//显示速度
         public int holdTime { get; set; }//定格时间

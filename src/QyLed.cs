@@ -137,7 +137,7 @@ namespace QyLedHelper
                 overTime = overTime.Value, 
                 playMaterials = new List<PlayMaterial>() { material }
             };
-            //一说播时间
+            //一段播放时间
             playList.MaterialLists.Add(list);
 
 
